@@ -14,6 +14,9 @@ namespace SqlServer
 {
     public class Program
     {
+        // The server name that LOGINACK and ERROR tokens carry.
+        const string ServerName = "SqlServer";
+
         public static void Main(string[] args)
         {
             var listener = new TcpListener(IPAddress.Loopback, args.Length > 3 ? int.Parse(args[3]) : 1433);
@@ -56,9 +59,9 @@ namespace SqlServer
                             db.Open();
                             // LOGINACK: interface, TDS 7.4, program name, program version.
                             answer.Write((byte)0xAD);
-                            answer.Write((ushort)(1 + 4 + 1 + 2 * "SqlServer".Length + 4));
+                            answer.Write((ushort)(1 + 4 + 1 + 2 * ServerName.Length + 4));
                             answer.Write(new byte[] { 1, 0x74, 0, 0, 4 });
-                            WriteText(answer, "SqlServer", 1);
+                            WriteText(answer, ServerName, 1);
                             answer.Write(new byte[] { 15, 0, 0, 0 });
                             WriteDone(answer, 0, 0);
                         }
@@ -145,12 +148,12 @@ namespace SqlServer
         static void WriteError(BinaryWriter answer, int number, byte severity, string text)
         {
             answer.Write((byte)0xAA);
-            answer.Write((ushort)(4 + 1 + 1 + 2 + 2 * text.Length + 1 + 2 * "SqlServer".Length + 1 + 4));
+            answer.Write((ushort)(4 + 1 + 1 + 2 + 2 * text.Length + 1 + 2 * ServerName.Length + 1 + 4));
             answer.Write(number);
             answer.Write((byte)1);
             answer.Write(severity);
             WriteText(answer, text, 2);
-            WriteText(answer, "SqlServer", 1);
+            WriteText(answer, ServerName, 1);
             answer.Write((byte)0);
             answer.Write(1);
             WriteDone(answer, 0x02, 0);
