@@ -38,8 +38,9 @@ namespace Recipient1099Populator
                 {
                     conn.Open();
 
-                    // Each statement has its own empty catch, so a failure in one step is not
-                    // reported and does not stop the later steps.
+                    // Each statement has its own catch, so a failure in one step does not stop the
+                    // later steps; the failures are reported together at the end.
+                    var errors = new StringBuilder();
                     try
                     {
                         // Every recipient gets the same number: the WI row's IdentificationNumber
@@ -50,8 +51,9 @@ namespace Recipient1099Populator
 
                         cmdPopWIWithholding.ExecuteNonQuery();
                     }
-                    catch(Exception)
+                    catch(Exception ex)
                     {
+                        errors.AppendLine(ex.Message);
                     }
 
                     try
@@ -74,8 +76,9 @@ namespace Recipient1099Populator
 
                         cmdM99.ExecuteNonQuery();
                     }
-                    catch(Exception)
+                    catch(Exception ex)
                     {
+                        errors.AppendLine(ex.Message);
                     }
 
                     try
@@ -96,8 +99,9 @@ namespace Recipient1099Populator
 
                         cmdNEC.ExecuteNonQuery();
                     }
-                    catch(Exception)
+                    catch(Exception ex)
                     {
+                        errors.AppendLine(ex.Message);
                     }
 
                     try
@@ -117,8 +121,9 @@ namespace Recipient1099Populator
 
                         cmdDIV.ExecuteNonQuery();
                     }
-                    catch(Exception)
+                    catch(Exception ex)
                     {
+                        errors.AppendLine(ex.Message);
                     }
 
                     try
@@ -136,8 +141,9 @@ namespace Recipient1099Populator
 
                         cmdG.ExecuteNonQuery();
                     }
-                    catch(Exception)
+                    catch(Exception ex)
                     {
+                        errors.AppendLine(ex.Message);
                     }
 
                     try
@@ -155,8 +161,9 @@ namespace Recipient1099Populator
 
                         cmdINT.ExecuteNonQuery();
                     }
-                    catch(Exception)
+                    catch(Exception ex)
                     {
+                        errors.AppendLine(ex.Message);
                     }
 
                     try
@@ -174,13 +181,12 @@ namespace Recipient1099Populator
 
                         cmdR.ExecuteNonQuery();
                     }
-                    catch(Exception)
+                    catch(Exception ex)
                     {
+                        errors.AppendLine(ex.Message);
                     }
 
-                    // Reported even when individual statements failed, since their errors are
-                    // swallowed above.
-                    MessageBox.Show("Done!");
+                    MessageBox.Show(errors.Length == 0 ? "Done!" : $"Failed! = {errors}");
                 }
             }
             catch(Exception ex)

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Mono.Data.Sqlite;
@@ -30,7 +31,14 @@ namespace Recipient1099Populator.Tests
                     "INSERT INTO tblRecipient DEFAULT VALUES; INSERT INTO tblRecipient DEFAULT VALUES;" +
                     "INSERT INTO tblRecipientMiscellaneousState (SequenceNumber, Income, TaxWithheld, tblRecipientID, tblStateID, NHVersion) VALUES (1, 10, 5, 2, 2, 2)");
 
-                RunMainAgainstStandIn();
+                var shown = RunMainAgainstStandIn();
+                if(missingTable == "")
+                    Assert.Equal("Done!", shown);
+                else
+                {
+                    Assert.StartsWith("Failed! = ", shown);
+                    Assert.Contains($"no such table: tblRecipient{missingTable}State", shown);
+                }
 
                 Assert.Equal("123456789|123456789", Rows(db, "SELECT WIWithholdingTaxNumber FROM tblRecipient ORDER BY ID"));
                 foreach(var table in StateTables.Where(t => t != missingTable))
@@ -44,8 +52,9 @@ namespace Recipient1099Populator.Tests
         }
 
         // Starts the stand-in on a free port, runs Main with an argument so that it reads the
-        // settings file in the working directory, and closes the message box it shows.
-        void RunMainAgainstStandIn()
+        // settings file in the working directory, and closes the message box it shows, giving its text
+        // (Mono's message box form keeps it in msgbox_text).
+        string RunMainAgainstStandIn()
         {
             var free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
@@ -62,8 +71,10 @@ namespace Recipient1099Populator.Tests
                 Thread.Sleep(100);
             }
             var box = Application.OpenForms[0];
+            var text = (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
             box.Invoke(new Action(box.Close));
             main.Join();
+            return text;
         }
 
         static void Execute(SqliteConnection db, string sql)
