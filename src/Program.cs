@@ -234,16 +234,16 @@ namespace Recipient1099Populator
                 {
                     // Credentials are read only when Trusted is absent or false. Empty values are
                     // passed through as empty strings.
-                    var usernameTrusted = dbElements.FirstOrDefault(t => t.Name == "Username")?.Value;
-                    if(!string.IsNullOrEmpty(usernameTrusted))
+                    var usernameElement = dbElements.FirstOrDefault(t => t.Name == "Username")?.Value;
+                    if(!string.IsNullOrEmpty(usernameElement))
                     {
-                        user = Decrypt(usernameTrusted);
+                        user = Decrypt(usernameElement);
                     }
 
-                    var passwordTrusted = dbElements.FirstOrDefault(t => t.Name == "Password")?.Value;
-                    if(!string.IsNullOrEmpty(passwordTrusted))
+                    var passwordElement = dbElements.FirstOrDefault(t => t.Name == "Password")?.Value;
+                    if(!string.IsNullOrEmpty(passwordElement))
                     {
-                        password = Decrypt(passwordTrusted);
+                        password = Decrypt(passwordElement);
                     }
                 }
 
