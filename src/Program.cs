@@ -62,7 +62,7 @@ namespace Recipient1099Populator
                         // with no miscellaneous state row at all. A recipient with rows for other
                         // states gets none, so re-running adds nothing for recipients already
                         // handled.
-                        SqlCommand cmdM99 = new SqlCommand(@"insert into tblRecipientMiscellaneousState (SequenceNumber, Income, TaxWithheld, tblRecipientID, tblStateID, NHVersion) 
+                        SqlCommand cmdMISC = new SqlCommand(@"insert into tblRecipientMiscellaneousState (SequenceNumber, Income, TaxWithheld, tblRecipientID, tblStateID, NHVersion) 
                     select 1
                         , 0
                         , 0
@@ -74,7 +74,7 @@ namespace Recipient1099Populator
                     WHERE rms.ID IS NULL
                     ", conn);
 
-                        cmdM99.ExecuteNonQuery();
+                        cmdMISC.ExecuteNonQuery();
                     }
                     catch(Exception ex)
                     {
